@@ -526,8 +526,7 @@ namespace Pribevel.PribevelPlugin
             }
             catch (Exception)
             {
-                // ext already includes its dot, so this name contains a double dot.
-                var newName = Path.GetRandomFileName() + "." + ext;
+                var newName = Path.GetRandomFileName() + ext;
 
                 _plugin.Log.Warning($"Duplicate file detected {fullPath} - renamed to: " + newName);
 

@@ -22,7 +22,7 @@ namespace Pribevel.PribevelPlugin
             this.DataContext = ViewModel = viewModel;
 
             // Save is created with the true flag while Close is not; they otherwise differ only in
-            // the result they set.
+            // the result they set, and Close also marks the view model cancelled.
             SaveCommand = new DelegateCommand<DependencyObject>(true, (param) =>
             {
                 Window window = Window.GetWindow(param);
@@ -34,6 +34,7 @@ namespace Pribevel.PribevelPlugin
 
             CloseCommand = new DelegateCommand<DependencyObject>((param) =>
             {
+                ViewModel.Cancelled = true;
                 Window window = Window.GetWindow(param);
                 if (window != null)
                 {

@@ -97,11 +97,8 @@ namespace Pribevel.PribevelPlugin
 
         private ICommand _helpbutton;
 
-        /// <summary>
-        /// This property is private, so XAML bindings cannot reach it through the view.
-        /// </summary>
         [AutoNotifyPropertyChange]
-        private ICommand HelpButton
+        public ICommand HelpButton
         {
             get => _helpbutton;
 
@@ -133,7 +130,7 @@ namespace Pribevel.PribevelPlugin
         }
 
         /// <summary>
-        /// Set only to false here; the dialog outcome is carried by DialogResult.
+        /// Set when the user closes the dialog with Close, so that nothing is written back.
         /// </summary>
         public bool Cancelled { get; set; }
 
@@ -147,6 +144,7 @@ namespace Pribevel.PribevelPlugin
             Cancelled = false;
             CloseCommand = new DelegateCommand<DependencyObject>((param) =>
             {
+                Cancelled = true;
                 Window window = Window.GetWindow(param);
                 if (window != null)
                 {
@@ -172,7 +170,7 @@ namespace Pribevel.PribevelPlugin
             var appsettings = new AppSettings();
             // Copies each readable property of this view model onto the AppSettings property with
             // the same name.
-            PropertyMerge.Merge(this, appsettings); // for each get/try same Id and set
+            PropertyMerge.Merge<AppSettings>(this, appsettings); // for each get/try same Id and set
             return appsettings;
         }
 
@@ -180,7 +178,7 @@ namespace Pribevel.PribevelPlugin
         {
             // The reverse merge: same-named AppSettings values overwrite the current view model
             // values.
-            PropertyMerge.Merge(appsettings, this);
+            PropertyMerge.Merge<SettingsViewModel>(appsettings, this);
         }
     }
 }
