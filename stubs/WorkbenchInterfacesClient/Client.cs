@@ -19,12 +19,8 @@ namespace Maptek.Workbench.Client
     {
         public ClientPluginAttribute(string name, int version)
         {
-            Name = name;
-            InterfaceVersion = version;
         }
 
-        public string Name { get; }
-        public int InterfaceVersion { get; }
         public string Version { get; set; }
         public string PackageName { get; set; }
         public string VersionLabel { get; set; }

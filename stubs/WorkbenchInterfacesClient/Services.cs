@@ -14,12 +14,7 @@ namespace Maptek.Libraries.DependencyInjection
     {
         public ImportInterfaceAttribute(string name, int version)
         {
-            Name = name;
-            Version = version;
         }
-
-        public string Name { get; }
-        public int Version { get; }
     }
 }
 
@@ -133,18 +128,13 @@ namespace Maptek.Workbench.Message
         public string Text { get; }
     }
 
-    public class QuestionDialogData
+    /// <summary>A message whose text is the question asked.</summary>
+    public class QuestionDialogData : MessageDialogData
     {
         public QuestionDialogData(MessageType type, string title, string question)
+            : base(type, title, question)
         {
-            Type = type;
-            Title = title;
-            Question = question;
         }
-
-        public MessageType Type { get; }
-        public string Title { get; }
-        public string Question { get; }
     }
 
     public interface IMessageBoxHelper
@@ -169,7 +159,7 @@ namespace Maptek.Workbench.Message
         /// <summary>"yes" gives Ok, "cancel" (where offered) gives Help, anything else No.</summary>
         public ResponseValue DisplayQuestion(ResponseType type, QuestionDialogData data)
         {
-            Console.WriteLine($"[{data.Type}] {data.Title}: {data.Question}");
+            DisplayMessage(data);
             Console.Write(type == ResponseType.YesNoCancel ? "yes/no/cancel? " : "yes/no? ");
             string answer = Console.ReadLine()?.Trim().ToLowerInvariant();
             if (answer == "yes")
