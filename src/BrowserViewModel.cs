@@ -327,16 +327,16 @@ namespace Pribevel.PribevelPlugin
                     var safeFullPath = GetSafeSaveName(fullPath + ".incomplete", true);
 
                     wc.DownloadFileCompleted += WebClient_DownloadFileCompleted;
-                    // The temp path is carried on the client itself so the shared event handlers
-                    // can tell which download raised them.
-                    wc.QueryString.Add("fileName", safeFullPath);
                     // The tracking entry and row are created before the download starts so that
                     // progress events always find them.
-                    FileDownloadProgress[safeFullPath] = -1;
+                    lock (FileDownloadProgress)
+                        FileDownloadProgress[safeFullPath] = -1;
                     AddOrUpdateDownloadProgressList(safeFullPath, null, forceOverwrite);
 
                     wc.DownloadProgressChanged += WebClient_DownloadProgressChanged;
-                    wc.DownloadFileAsync(new Uri(url), safeFullPath);
+                    // The temp path is carried as the download's user state so the shared event
+                    // handlers can tell which download raised them.
+                    wc.DownloadFileAsync(new Uri(url), safeFullPath, safeFullPath);
                     // Logged when the asynchronous download is started, not when it finishes.
                     _plugin.Log.Info($"Downloaded file to \"{safeFullPath}\".");
                 }
@@ -348,13 +348,17 @@ namespace Pribevel.PribevelPlugin
             // ProgressPercentage is an int, so this check never returns.
             if (e.ProgressPercentage % 1 != 0) return;
 
-            var filename = ((WebClient)sender).QueryString["filename"];
-            // Logs roughly every 10%, and only when the percentage has risen, so repeated events
-            // at the same value are not logged twice.
-            if (e.ProgressPercentage % 10 == 0 && FileDownloadProgress.ContainsKey(filename) && e.ProgressPercentage > FileDownloadProgress[filename])
-                _plugin.Log.Info($"Download progress: {e.ProgressPercentage}% [{ConvertBtoMB(e.BytesReceived)}mb/{ConvertBtoMB(e.TotalBytesToReceive)}mb] for {Path.GetFileNameWithoutExtension(filename)}.");
+            var filename = (string)e.UserState;
+            // Progress of concurrent downloads arrives on different pool threads.
+            lock (FileDownloadProgress)
+            {
+                // Logs roughly every 10%, and only when the percentage has risen, so repeated events
+                // at the same value are not logged twice.
+                if (e.ProgressPercentage % 10 == 0 && FileDownloadProgress.ContainsKey(filename) && e.ProgressPercentage > FileDownloadProgress[filename])
+                    _plugin.Log.Info($"Download progress: {e.ProgressPercentage}% [{ConvertBtoMB(e.BytesReceived)}mb/{ConvertBtoMB(e.TotalBytesToReceive)}mb] for {Path.GetFileNameWithoutExtension(filename)}.");
 
-            FileDownloadProgress[filename] = e.ProgressPercentage;
+                FileDownloadProgress[filename] = e.ProgressPercentage;
+            }
             AddOrUpdateDownloadProgressList(filename, e);
         }
 
@@ -396,24 +400,25 @@ namespace Pribevel.PribevelPlugin
 
         /// <summary>
         /// Runs on a background thread: moves the finished temp file to its final name, or deletes
-        /// it if cancelled, then drops its tracking entry and progress row.
+        /// it if cancelled or failed, then drops its tracking entry and progress row.
         /// </summary>
         private void WebClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
             SafeThread.Start(() =>
             {
                 //filename should have ".incomplete" extension added by Pribevel plugin if its to be processed after.
-                var filename = ((WebClient)sender).QueryString["filename"] ?? string.Empty;
+                var filename = e.UserState as string ?? string.Empty;
                 var fileExt = Path.GetExtension(filename);
 
                 // Only files still carrying the temp extension are processed, which stops a
                 // non-temp file from being moved or deleted here.
                 if (!string.IsNullOrEmpty(filename) && File.Exists(filename) && !string.IsNullOrEmpty(fileExt) && fileExt.StartsWith(".incomplete"))
                 {
-                    if (e.Cancelled)
+                    // A failed download leaves a partial file, which is discarded like a cancelled one.
+                    if (e.Cancelled || e.Error != null)
                     {
                         File.Delete(filename);
-                        _plugin.Log.Info("Download cancelled: " + Path.ChangeExtension(filename, null));
+                        _plugin.Log.Info((e.Cancelled ? "Download cancelled: " : "Download failed: ") + Path.ChangeExtension(filename, null));
                     }
                     else
                     {
@@ -485,8 +490,11 @@ namespace Pribevel.PribevelPlugin
                     }
                 }
                 // Cleanup runs for every outcome, including a temp file that no longer exists.
-                if (FileDownloadProgress.ContainsKey(filename))
-                    FileDownloadProgress.Remove(filename);
+                lock (FileDownloadProgress)
+                {
+                    if (FileDownloadProgress.ContainsKey(filename))
+                        FileDownloadProgress.Remove(filename);
+                }
 
                 while (FileDownloadProgressUI.Any(x => x.FileName == filename))
                     FileDownloadProgressUI.Remove(FileDownloadProgressUI.Find(x => x.FileName == filename));
@@ -542,7 +550,8 @@ namespace Pribevel.PribevelPlugin
         {
             SafeThread.Start(() =>
             {
-                var filename = Path.GetFileName(url);
+                // Query and fragment are stripped first, as for downloads with a temp extension.
+                var filename = Path.GetFileName(url.Split('?', '#')[0]);
 
                 if (string.IsNullOrEmpty(filename))
                 {
@@ -553,9 +562,7 @@ namespace Pribevel.PribevelPlugin
                 if (filename.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
                 {
                     _plugin.Log.Debug($"Target file name \"{filename}\" has illegal characters.");
-                    // The extension is taken from the whole url here, so any query string remains
-                    // part of it.
-                    var ext = Path.GetExtension(url);
+                    var ext = Path.GetExtension(filename);
                     filename = Path.GetRandomFileName() + ext ;
                 }
                 using (var wc = new WebClient())

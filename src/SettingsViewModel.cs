@@ -135,8 +135,7 @@ namespace Pribevel.PribevelPlugin
         public bool Cancelled { get; set; }
 
         /// <summary>
-        /// A null appsettings is passed straight to PropertyMerge, so its behaviour decides what
-        /// happens on null.
+        /// A null appsettings leaves the settings empty.
         /// </summary>
         public SettingsViewModel(WelriTec plugin, AppSettings appsettings = null)
         {
@@ -178,7 +177,8 @@ namespace Pribevel.PribevelPlugin
         {
             // The reverse merge: same-named AppSettings values overwrite the current view model
             // values.
-            PropertyMerge.Merge<SettingsViewModel>(appsettings, this);
+            if (appsettings != null)
+                PropertyMerge.Merge<SettingsViewModel>(appsettings, this);
         }
     }
 }

@@ -58,6 +58,7 @@ namespace Pribevel.PribevelPlugin
             {
                 Console.WriteLine(e);
                 Log.Error(e, $"PribevelPlugin Initialization Error: {e}");
+                result = false;
             }
             return result;
         }
@@ -79,11 +80,10 @@ namespace Pribevel.PribevelPlugin
         /// </summary>
         public void PribevelVulcanSelect()
         {
-            // This check only warns; execution carries on afterwards, so a missing project reaches
-            // the script lookup and action call anyway.
             if (ProjectManager?.CurrentProjectDirectory?.FirstPathElement.Path == null)
             {
                 MessageBoxHelper.DisplayMessage(new MessageDialogData(MessageType.Warning, "Vulcan project not detected", "Please ensure Vulcan is running and a project has been opened before using this tool."));
+                return;
             }
 
             // The integration script is looked up beside the plugin DLL, preferring pribevel.clava
@@ -93,11 +93,10 @@ namespace Pribevel.PribevelPlugin
             {
                 pathToIntegration = Path.GetFullPath(Path.Combine(WorkbenchHelpers.DllPath, "Scripts", "pribevel.lava"));
 
-                // When neither script exists the path still names pribevel.lava and the method
-                // goes on to build a moniker for it after the warning.
                 if (!File.Exists(pathToIntegration))
                 {
                     MessageBoxHelper.DisplayMessage(new MessageDialogData(MessageType.Warning, "Install issue", "The Pribevel plugin couldn't locate a component for communicating with Vulcan. Please re-install the plugin."));
+                    return;
                 }
             }
 
@@ -243,11 +242,13 @@ namespace Pribevel.PribevelPlugin
             }
             catch // Not found BrowserView CEF Client
             {
+                // The view model is still null when its constructor threw.
+                string url = MainBrowserViewModel?.UrlString ?? address ?? (string)Properties.Settings.Default[PribevelURL];
                 try
                 {
                     // The first fallback hands the URL to the Workbench web explorer command as a
                     // moniker.
-                    Moniker address_moniker = new Moniker(new Moniker.PathElement(MainBrowserViewModel.UrlString));
+                    Moniker address_moniker = new Moniker(new Moniker.PathElement(url));
                     CommandManager.ExecuteCommand("Maptek.Workbench.WebExplorer.Commands.WebBrowserView", parameters: address_moniker);
                 }
                 catch (Exception)
@@ -256,11 +257,10 @@ namespace Pribevel.PribevelPlugin
                     {
                         // The second fallback asks the shell to open the URL with the default
                         // handler.
-                        Process.Start(MainBrowserViewModel.UrlString);
+                        Process.Start(url);
                     }
                     catch
                     {
-                        string url = MainBrowserViewModel.UrlString;
                         // Each cmd metacharacter is prefixed with a caret so "start" receives the
                         // URL literally; for example "a&b" becomes "a^&b".
                         foreach (char special in "^&|<>()%\"")
