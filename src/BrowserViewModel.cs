@@ -250,7 +250,7 @@ namespace Pribevel.PribevelPlugin
                             if (recentprojectList?.Length > 0)
                             {
                                 // list is in 2 pairs of lines: project\ntimeopened
-                                if (recentprojectList.Any(x => x.ToString().EndsWith("evpx")))
+                                if (recentprojectList.Any(x => x.EndsWith("evpx")))
                                 {
                                     var projPathsAndOpenTimes = new List<(string projDir, long openTime)>();
                                     for (var i = 0; i < recentprojectList.Length - 1; i += 2)

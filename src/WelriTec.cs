@@ -150,9 +150,8 @@ namespace Pribevel.PribevelPlugin
         {
             // Only absolute http or https addresses pass; relative paths and other schemes such as
             // file return false.
-            bool result = Uri.TryCreate(uriName, UriKind.Absolute, out Uri uriResult)
+            return Uri.TryCreate(uriName, UriKind.Absolute, out Uri uriResult)
                 && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps);
-            return result;
         }
 
         /// <summary>

@@ -21,11 +21,11 @@ namespace Pribevel.PribevelPlugin
                 {
                     // When the application's assembly sits under a Plugins folder it is one level
                     // deeper, so four parents are climbed instead of three.
-                    fullpath = Path.GetFullPath(Path.Combine(fullpath, @"..\..\..\..\".ToString()));
+                    fullpath = Path.GetFullPath(Path.Combine(fullpath, @"..\..\..\..\"));
                 }
                 else
                 {
-                    fullpath = Path.GetFullPath(Path.Combine(fullpath, @"..\..\..\".ToString()));
+                    fullpath = Path.GetFullPath(Path.Combine(fullpath, @"..\..\..\"));
                 }
                 return fullpath;
             }
@@ -45,7 +45,7 @@ namespace Pribevel.PribevelPlugin
             {
                 // If the app path came back as "ERROR", this builds a relative path that normally
                 // does not exist, and null is returned.
-                var fullpath = Path.Combine(ActiveAppPath(ActiveApplication), @"bin\exe\python.exe".ToString());
+                var fullpath = Path.Combine(ActiveAppPath(ActiveApplication), @"bin\exe\python.exe");
                 if (File.Exists(fullpath))
                     return fullpath;
             }
@@ -55,8 +55,7 @@ namespace Pribevel.PribevelPlugin
 
         public static FileVersionInfo FileVersion(string pathToExe)
         {
-            FileVersionInfo exeVersion = FileVersionInfo.GetVersionInfo(pathToExe);
-            return exeVersion;
+            return FileVersionInfo.GetVersionInfo(pathToExe);
         }
 
         public static string DllPath
@@ -117,7 +116,7 @@ namespace Pribevel.PribevelPlugin
                     SetWindowText(p.MainWindowHandle, title);
 
                 // finding the handle to the EDIT child is a bit more complicated...
-                var child = FindWindowEx(p.MainWindowHandle, new IntPtr(0), "Edit", null);
+                var child = FindWindowEx(p.MainWindowHandle, IntPtr.Zero, "Edit", null);
                 //now we can modify the message => send WM_SETTEXT to the child window
                 if (!string.IsNullOrEmpty(message))
                     SendMessage(child, (int)WM_SETTEXT, 0, message);
