@@ -17,7 +17,7 @@ using Microsoft.Win32;
 
 namespace Pribevel.PribevelPlugin
 {
-    [ClientPlugin("Pribevel.PribevelPlugin.ClientPlugin", 1, Version = "1.0.0", PackageName = "Pribevel.PribevelPlugin", VersionLabel = "1.0")]
+    [ClientPlugin("Pribevel.PribevelPlugin.ClientPlugin", 1, Version = AssemblyVersionInfo.Version, PackageName = "Pribevel.PribevelPlugin", VersionLabel = AssemblyVersionInfo.VersionLabel)]
     public class WelriTec : WorkbenchPluginBase
     {
         BrowserViewModel MainBrowserViewModel;
